@@ -1,0 +1,38 @@
+using System;
+using System.Windows.Input;
+
+namespace AplikacijaWindows.ViewModels;
+
+public sealed class RelayCommand<T> : ICommand
+{
+    private readonly Action<T?> _execute;
+    private readonly Func<T?, bool>? _canExecute;
+
+    public RelayCommand(Action<T?> execute, Func<T?, bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged;
+
+    /// <summary>
+    /// A parameter that is not a T, including null, arrives as default(T). With no predicate, the
+    /// command is always enabled.
+    /// </summary>
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter is T value ? value : default) ?? true;
+
+    public void Execute(object? parameter)
+    {
+        try
+        {
+            // Exceptions from the action are caught here and never reach the caller.
+            _execute(parameter is T value ? value : default);
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+}
