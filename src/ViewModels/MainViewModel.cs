@@ -14,7 +14,7 @@ public sealed class MainViewModel : ViewModelBase
 {
     private const int MemoryCacheLimit = 3;
     public const int CatalogWatchSeconds = 10;
-    private readonly RemoteApiClient api = new(null);
+    private readonly RemoteApiClient api = new(Environment.GetEnvironmentVariable("PLAYLIST_API_URL"));
     private readonly SourceLoader loader = new();
     private readonly PlaylistRepository repository = new();
     private readonly FavoritesStore favorites = new();

@@ -36,3 +36,29 @@ public sealed class RelayCommand<T> : ICommand
 
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
+
+/// <summary>
+/// A command without a parameter; it is always enabled.
+/// </summary>
+public sealed class RelayCommand : ICommand
+{
+    private readonly Action _execute;
+
+    public RelayCommand(Action execute) => _execute = execute;
+
+    public event EventHandler? CanExecuteChanged { add { } remove { } }
+
+    public bool CanExecute(object? parameter) => true;
+
+    public void Execute(object? parameter)
+    {
+        try
+        {
+            // As in RelayCommand<T>, exceptions from the action never reach the caller.
+            _execute();
+        }
+        catch (Exception)
+        {
+        }
+    }
+}
