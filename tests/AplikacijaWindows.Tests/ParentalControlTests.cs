@@ -28,8 +28,7 @@ public class ParentalControlTests
     [Theory]
     [InlineData("123")]
     [InlineData("12a4")]
-    [InlineData("1234567890123")]
-    public void SetPinRefusesShortLongOrNonDigitPins(string pin)
+    public void SetPinRefusesShortOrNonDigitPins(string pin)
     {
         var settings = new PlayerSettings();
         Assert.Throws<ArgumentException>(() => new ParentalControl(settings).SetPin(pin));

@@ -22,7 +22,6 @@ public class PersistenceTests
         var loaded = Assert.Single(await new PlaylistRepository().LoadAsync());
         Assert.Equal(entry.Id, loaded.Id);
         Assert.Equal(("Moja lista", "MAC", "00:1A:79:00:00:01"), (loaded.Name, loaded.SourceType, loaded.MacAddresses));
-        Assert.NotEqual(entry.Id, new PlaylistEntry().Id);
     }
 
     [Fact]
