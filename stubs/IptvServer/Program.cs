@@ -81,7 +81,7 @@ public static class IptvServer
                     {
                         total_items = items.Count,
                         max_page_items = PageSize,
-                        data = items.Skip((page - 1) * PageSize).Take(PageSize).Select(i => i!.DeepClone())
+                        data = items.Skip((page - 1) * PageSize).Take(PageSize)
                     });
                 case "create_link":
                     var cmd = query["cmd"].ToString();
