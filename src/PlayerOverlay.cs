@@ -20,8 +20,9 @@ public sealed class PlayerOverlay : Grid
 
     public PlayerOverlay(LibVLCSharp.Shared.MediaPlayer player, MainViewModel vm)
     {
-        // A transparent background keeps the whole surface hit-testable, so mouse moves reach it.
-        Background = Brushes.Transparent;
+        // Alpha 1, not Transparent: the real VideoView hosts this in a layered window, where
+        // pixels of alpha 0 let the mouse through to the video and the overlay never wakes.
+        Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0));
         DataContext = vm;
         var name = new TextBlock { Foreground = Brushes.White, FontSize = 18, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0) };
         name.SetBinding(TextBlock.TextProperty, new Binding("PlayingChannel.Name"));
