@@ -80,7 +80,6 @@ public static class IptvServer
                     return Js(new
                     {
                         total_items = items.Count,
-                        max_page_items = PageSize,
                         data = items.Skip((page - 1) * PageSize).Take(PageSize)
                     });
                 case "create_link":
@@ -88,7 +87,7 @@ public static class IptvServer
                     var item = portal["channels"]!.AsArray().Concat(portal["vod"]!["items"]!.AsArray()).Concat(portal["series"]!["items"]!.AsArray())
                         .FirstOrDefault(i => (string?)i!["cmd"] == cmd);
                     return item is null
-                        ? Results.NotFound(new { js = new { error = "nepoznata komanda" } })
+                        ? Results.NotFound()
                         : Js(new { cmd = $"ffmpeg {Host(request)}/play/{item["id"]}.ts?play_token={Guid.NewGuid():N}" });
                 default:
                     return Results.BadRequest();
