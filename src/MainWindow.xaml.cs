@@ -111,7 +111,8 @@ public partial class MainWindow
         }
         vm.StatusMessage = recoveryAttempts < 3 ? "Veza je prekinuta. Pokušavam ponovo…"
             : "Stream nije dostupan. Pokušajte drugi kanal ili osvježite listu.";
-        if (recoveryAttempts < 3) recovery.Start();
+        // Once the retries are spent, the keep-awake request set on Playing is cleared.
+        if (recoveryAttempts < 3) recovery.Start(); else SetThreadExecutionState(0x80000000);
     }
 
     private async void OnPlay(object? sender, string? url)

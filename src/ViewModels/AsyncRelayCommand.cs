@@ -25,11 +25,9 @@ public sealed class AsyncRelayCommand : ICommand
         RaiseCanExecuteChanged();
         try
         {
-            // As in RelayCommand<T>, exceptions from the task never reach the caller.
+            // As in RelayCommand<T>, an exception from the task is not swallowed; it reaches the
+            // dispatcher, whose unhandled-exception handler reports it.
             await _execute();
-        }
-        catch (Exception)
-        {
         }
         finally
         {

@@ -496,9 +496,9 @@ public sealed class MainViewModel : ViewModelBase
                 .Any(s => Regex.IsMatch(s.Trim(), "^([0-9A-Fa-f]{2}:){5}[0-9A-Fa-f]{2}$")))
                 throw new ArgumentException("Unesite MAC adresu u obliku 00:1A:79:00:00:00.");
             var list = await repository.LoadAsync();
-            // The duplicate check ignores URL case but compares the MAC text exactly as typed
-            // after trimming.
-            if (list.Any(p => p.SourceUrl.Equals(url, StringComparison.OrdinalIgnoreCase) && p.MacAddresses == CustomMacAddresses.Trim())) throw new ArgumentException("Ta lista je već sačuvana.");
+            // The duplicate check ignores URL case but compares the MAC text exactly as it would be
+            // saved: trimmed, and empty for an M3U list.
+            if (list.Any(p => p.SourceUrl.Equals(url, StringComparison.OrdinalIgnoreCase) && p.MacAddresses == (IsMacSourceSelected ? CustomMacAddresses.Trim() : ""))) throw new ArgumentException("Ta lista je već sačuvana.");
             var entry = new PlaylistEntry
             {
                 Name = string.IsNullOrWhiteSpace(CustomPlaylistName) ? parsedUrl.Host : CustomPlaylistName.Trim(),

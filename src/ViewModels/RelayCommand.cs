@@ -24,14 +24,9 @@ public sealed class RelayCommand<T> : ICommand
 
     public void Execute(object? parameter)
     {
-        try
-        {
-            // Exceptions from the action are caught here and never reach the caller.
-            _execute(parameter is T value ? value : default);
-        }
-        catch (Exception)
-        {
-        }
+        // An exception from the action reaches the caller, so the app's unhandled-exception
+        // handler reports it instead of the failure passing as success.
+        _execute(parameter is T value ? value : default);
     }
 
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
@@ -52,13 +47,7 @@ public sealed class RelayCommand : ICommand
 
     public void Execute(object? parameter)
     {
-        try
-        {
-            // As in RelayCommand<T>, exceptions from the action never reach the caller.
-            _execute();
-        }
-        catch (Exception)
-        {
-        }
+        // As in RelayCommand<T>, an exception from the action reaches the caller.
+        _execute();
     }
 }
