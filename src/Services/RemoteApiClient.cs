@@ -37,13 +37,11 @@ public sealed class RemoteApiClient
     public async Task<IReadOnlyList<PlaylistInfo>> GetPlaylistsAsync()
     {
         PlaylistRoot? root = null;
-        var lastError = "";
-        var retryCount = 0;
         // Endpoints are tried in order; list.json is requested only when liste.json fails or
         // returns null.
         foreach (var endpoint in new[] { "liste.json", "list.json" })
         {
-            retryCount = 0;
+            var retryCount = 0;
             while (retryCount < 1)
             {
                 try
@@ -52,14 +50,8 @@ public sealed class RemoteApiClient
                     if (root is not null) break;
                     retryCount++;
                 }
-                catch (HttpRequestException ex)
+                catch (Exception)
                 {
-                    lastError = ex.Message;
-                    if (++retryCount < 1) await Task.Delay((int)(Math.Pow(2, retryCount - 1) * 1000));
-                }
-                catch (Exception ex)
-                {
-                    lastError = ex.Message;
                     if (++retryCount < 1) await Task.Delay((int)(Math.Pow(2, retryCount - 1) * 1000));
                 }
             }
