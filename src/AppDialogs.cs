@@ -14,7 +14,7 @@ public static class AppDialogs
     /// </summary>
     private static Window Create(Window owner, string title, double width = 480)
     {
-        var dialog = new Window
+        return new Window
         {
             Owner = owner,
             Title = title,
@@ -29,7 +29,6 @@ public static class AppDialogs
             Resources = owner.Resources,
             ShowInTaskbar = false
         };
-        return dialog;
     }
 
     private static TextBlock Label(string text) =>

@@ -335,13 +335,12 @@ public partial class MainWindow
     private void OnSettingsClick(object s, RoutedEventArgs e) { Modal(() => AppDialogs.Settings(this, vm)); ApplyLayout(); }
     private void OnSearchClick(object s, RoutedEventArgs e) { ChannelSearch.Focus(); ChannelSearch.SelectAll(); }
     private void OnFavoritesClick(object s, RoutedEventArgs e) => vm.Navigate("favorites");
-    private async void OnDeletePlaylistClick(object s, RoutedEventArgs e)
+    private void OnDeletePlaylistClick(object s, RoutedEventArgs e)
     {
         if (vm.SelectedPlaylist?.IsLocal != true) { vm.StatusMessage = "Odaberite vlastitu listu za uklanjanje."; return; }
         // Removal is started inside the modal but not awaited, so the dialog closes without
         // waiting for it.
         Modal(() => { if (MessageBox.Show(this, "Ukloniti odabranu vlastitu listu?", "Vaše liste", MessageBoxButton.YesNo) == MessageBoxResult.Yes) _ = vm.RemoveSelectedPlaylistAsync(); });
-        await Task.CompletedTask;
     }
     private void OnChannelDoubleClick(object s, MouseButtonEventArgs e)
     {

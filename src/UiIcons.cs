@@ -43,8 +43,7 @@ public static class UiIcons
 
         // The key is lowered for the switch only; the cache still stores the kind as given, which
         // the ignore-case comparer makes equivalent.
-        var key = kind.ToLowerInvariant();
-        switch (key)
+        switch (kind.ToLowerInvariant())
         {
             case "countries" or "globe":
                 Shape(new EllipseGeometry(new Point(12, 12), 9, 9));

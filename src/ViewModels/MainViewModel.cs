@@ -479,7 +479,7 @@ public sealed class MainViewModel : ViewModelBase
             await favorites.SaveAsync(favoriteMap.Values.ToList());
             BuildCountries();
             FilterChannels();
-            var f = Categories.FirstOrDefault(c => c.Type == "favorites"); if (f != null) f.Count = all.Count(c => c.IsFavorite);
+            var favoritesCategory = Categories.FirstOrDefault(c => c.Type == "favorites"); if (favoritesCategory != null) favoritesCategory.Count = all.Count(c => c.IsFavorite);
         }
         catch (Exception ex) { StatusMessage = "Favoriti nisu sačuvani: " + ex.Message; }
     }
